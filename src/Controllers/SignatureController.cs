@@ -221,6 +221,7 @@ namespace RemoteSignatureClientService.Controllers
             }
             catch (WebException ex)
             {
+                _debugHelper.Log();
                 _logger.LogError(ex, bathLogStr, "WEBエラー");
                 return StatusCode(500, ex.Message);
             }

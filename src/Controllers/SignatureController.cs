@@ -53,9 +53,8 @@ namespace RemoteSignatureClientService.Controllers
                 // base64 decoding is attempted.
                 if (string.IsNullOrWhiteSpace(request.Token) || string.IsNullOrWhiteSpace(request.CsvData))
                 {
-                    // The whole request, including the token and encoded payload, is serialized
-                    // into the error log.
-                    _logger.LogError("400 BadRequest: {parameter}", JsonSerializer.Serialize(request));
+                    // The request without its token is serialized into the error log.
+                    _logger.LogError("400 BadRequest: {parameter}", JsonSerializer.Serialize(new { request.CsvData }));
                     return BadRequest("TokenまたはCsvDataがありません");
                 }
 
@@ -125,7 +124,7 @@ namespace RemoteSignatureClientService.Controllers
                 // null when empty, even though the error text also names it.
                 if (string.IsNullOrWhiteSpace(request.Token) || string.IsNullOrWhiteSpace(request.CsvData))
                 {
-                    _logger.LogError("400 BadRequest: {parameter}", JsonSerializer.Serialize(request));
+                    _logger.LogError("400 BadRequest: {parameter}", JsonSerializer.Serialize(new { request.CsvData, request.PrescriptionXml }));
                     return BadRequest("TokenまたはCsvDataまたはPrescriptionXmlがありません");
                 }
 
@@ -190,7 +189,7 @@ namespace RemoteSignatureClientService.Controllers
             {
                 if (string.IsNullOrWhiteSpace(request.Token) || string.IsNullOrWhiteSpace(request.JsonData))
                 {
-                    _logger.LogError("400 BadRequest: {parameter}", JsonSerializer.Serialize(request));
+                    _logger.LogError("400 BadRequest: {parameter}", JsonSerializer.Serialize(new { request.JsonData }));
                     return BadRequest("TokenまたはJsonDataがありません");
                 }
 

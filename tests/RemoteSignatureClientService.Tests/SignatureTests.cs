@@ -10,6 +10,8 @@ using System.Xml;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Testing;
 using RemoteSignatureClientService;
 using RemoteSignatureClientService.Models.Signature;
 
@@ -84,8 +86,11 @@ public class SignatureTests : IClassFixture<StandInServer>
     [InlineData("document", """{"JsonData":"e30="}""", "TokenまたはJsonDataがありません")]
     public async Task MissingTokenOrDataIsBadRequest(string endpoint, string request, string message)
     {
-        using var service = Service();
+        using var service = Service().WithWebHostBuilder(builder => builder.ConfigureLogging(logging => logging.AddFakeLogging()));
         Assert.Equal((HttpStatusCode.BadRequest, message), await Sign(service, endpoint, JsonSerializer.Deserialize<JsonElement>(request)));
+        // The request is logged without its token.
+        var logged = service.Services.GetFakeLogCollector().GetSnapshot().Single(record => record.Message.StartsWith("400 BadRequest"));
+        Assert.DoesNotContain("Token", logged.Message);
     }
 
     [Fact]

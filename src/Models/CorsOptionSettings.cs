@@ -42,14 +42,14 @@ namespace RemoteSignatureClientService.Models
 
     public static class CorsServiceCollectionExtensions
     {
-        public static IServiceCollection AddCorsFromAppSettings(this IServiceCollection servcies, Action<CorsOptionSettings> coonfigureAction = null)
+        public static IServiceCollection AddCorsFromAppSettings(this IServiceCollection services, Action<CorsOptionSettings> configureAction = null)
         {
             var appsettings = new CorsOptionSettings();
             // Settings are bound once at registration; later config reloads do not change the
             // policy.
-            coonfigureAction?.Invoke(appsettings);
+            configureAction?.Invoke(appsettings);
 
-            servcies.AddCors(options =>
+            services.AddCors(options =>
             {
                 options.AddDefaultPolicy(policy =>
                 {
@@ -64,7 +64,7 @@ namespace RemoteSignatureClientService.Models
                 });
             });
 
-            return servcies;
+            return services;
         }
     }
 }

@@ -44,8 +44,8 @@ namespace RemoteSignatureClientService.Controllers
         {
             // The {status} placeholder is filled with the start, end or error label on each log
             // call, so one template marks every phase of a request.
-            var bathLogStr = "【署名API_電子処方箋（処方）作成_{status}】";
-            _logger.LogInformation(bathLogStr, "開始");
+            var baseLogStr = "【署名API_電子処方箋（処方）作成_{status}】";
+            _logger.LogInformation(baseLogStr, "開始");
 
             try
             {
@@ -87,14 +87,14 @@ namespace RemoteSignatureClientService.Controllers
                     prescriptionXml.SignStatus.IsSuccess ? StringToBase64(prescriptionXml.ToXml()) : null
                     );
 
-                _logger.LogInformation(bathLogStr, "終了");
+                _logger.LogInformation(baseLogStr, "終了");
                 return Ok(result);
 
             }
             catch (WebException ex)
             {
                 _debugHelper.Log();
-                _logger.LogError(ex, bathLogStr, "WEBエラー");
+                _logger.LogError(ex, baseLogStr, "WEBエラー");
                 // For WebException the exception message itself is returned to the caller, whereas
                 // other exceptions get a fixed generic text.
                 return StatusCode(500, ex.Message);
@@ -102,7 +102,7 @@ namespace RemoteSignatureClientService.Controllers
             catch (Exception ex)
             {
                 _debugHelper.Log();
-                _logger.LogError(ex, bathLogStr, "サーバーエラー");
+                _logger.LogError(ex, baseLogStr, "サーバーエラー");
                 // Invalid base64 in the payload raises FormatException from
                 // Convert.FromBase64String and ends up here as a 500, not a 400.
                 return StatusCode(500, "サーバーでエラーが発生しました");
@@ -115,8 +115,8 @@ namespace RemoteSignatureClientService.Controllers
         [HttpPost("Dispensing/Sign")]
         public IActionResult DispensingSign(DispensingSignRequest request)
         {
-            var bathLogStr = "【署名API_電子処方箋（調剤）作成_{status}】";
-            _logger.LogInformation(bathLogStr, "開始");
+            var baseLogStr = "【署名API_電子処方箋（調剤）作成_{status}】";
+            _logger.LogInformation(baseLogStr, "開始");
 
             try
             {
@@ -158,20 +158,20 @@ namespace RemoteSignatureClientService.Controllers
                     dispensingXml.SignStatus.IsSuccess ? StringToBase64(dispensingXml.ToXml()) : null
                     );
 
-                _logger.LogInformation(bathLogStr, "終了");
+                _logger.LogInformation(baseLogStr, "終了");
                 return Ok(result);
 
             }
             catch (WebException ex)
             {
                 _debugHelper.Log();
-                _logger.LogError(ex, bathLogStr, "WEBエラー");
+                _logger.LogError(ex, baseLogStr, "WEBエラー");
                 return StatusCode(500, ex.Message);
             }
             catch (Exception ex)
             {
                 _debugHelper.Log();
-                _logger.LogError(ex, bathLogStr, "サーバーエラー");
+                _logger.LogError(ex, baseLogStr, "サーバーエラー");
                 return StatusCode(500, "サーバーでエラーが発生しました");
             }
         }
@@ -182,8 +182,8 @@ namespace RemoteSignatureClientService.Controllers
         [HttpPost("Document/Sign")]
         public IActionResult DocumentSign(DocumentSignRequest request)
         {
-            var bathLogStr = "【署名API_文書情報作成_{status}】";
-            _logger.LogInformation(bathLogStr, "開始");
+            var baseLogStr = "【署名API_文書情報作成_{status}】";
+            _logger.LogInformation(baseLogStr, "開始");
 
             try
             {
@@ -213,7 +213,7 @@ namespace RemoteSignatureClientService.Controllers
                     documentXml.SignStatus.IsSuccess ? StringToBase64(documentXml.ToXml()) : null
                     );
 
-                _logger.LogInformation(bathLogStr, "終了");
+                _logger.LogInformation(baseLogStr, "終了");
                 // A failed signature still returns 200; the outcome is carried in the response's
                 // success flag, code and message, and the XML is null.
                 return Ok(result); 
@@ -221,13 +221,13 @@ namespace RemoteSignatureClientService.Controllers
             catch (WebException ex)
             {
                 _debugHelper.Log();
-                _logger.LogError(ex, bathLogStr, "WEBエラー");
+                _logger.LogError(ex, baseLogStr, "WEBエラー");
                 return StatusCode(500, ex.Message);
             }
             catch (Exception ex)
             {
                 _debugHelper.Log();
-                _logger.LogError(ex, bathLogStr, "サーバーエラー");
+                _logger.LogError(ex, baseLogStr, "サーバーエラー");
                 return StatusCode(500, "サーバーでエラーが発生しました");
             }
         }

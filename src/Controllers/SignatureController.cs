@@ -65,12 +65,12 @@ namespace RemoteSignatureClientService.Controllers
                 var csvStr = Base64ToString(request.CsvData);
 
                 // 医療機関コード取得
-                var stroeRecord = SignatureFacadeUtility.FindRecord(csvStr, "1");
+                var institutionRecord = SignatureFacadeUtility.FindRecord(csvStr, "1");
                 // Field positions differ by endpoint: the prescription record found by key "1"
                 // passes 3, 1, 2, while the dispensing record found by key "11" passes 2, 3, 4.
                 // When no record matches, the code stays null and is still passed to the facade
                 // factory.
-                var instCode = stroeRecord == null ? null : SignatureFacadeUtility.GetInstitutionCode(stroeRecord, 3, 1, 2);
+                var instCode = institutionRecord == null ? null : SignatureFacadeUtility.GetInstitutionCode(institutionRecord, 3, 1, 2);
                 _logger.LogDebug("InstitutionCode: {code}", instCode);
 
                 // ファサードインスタンス
@@ -138,10 +138,10 @@ namespace RemoteSignatureClientService.Controllers
                 var xmlStr = string.IsNullOrEmpty(request.PrescriptionXml) ? null : Base64ToString(request.PrescriptionXml);
 
                 // 医療機関コード取得
-                var stroeRecord = SignatureFacadeUtility.FindRecord(csvStr, "11");
+                var institutionRecord = SignatureFacadeUtility.FindRecord(csvStr, "11");
                 // Same lookup as the prescription endpoint but with record key "11" and positions
                 // 2, 3, 4; a missing record yields a null code rather than an error.
-                var instCode = stroeRecord == null ? null : SignatureFacadeUtility.GetInstitutionCode(stroeRecord, 2, 3, 4);
+                var instCode = institutionRecord == null ? null : SignatureFacadeUtility.GetInstitutionCode(institutionRecord, 2, 3, 4);
                 _logger.LogDebug("InstitutionCode: {code}", instCode);
 
                 // ファサードインスタンス

@@ -32,8 +32,6 @@ namespace RemoteSignatureClientService
                 var config = builder.Configuration.GetSection("Config").Get<Config>()!;
 
                 // Add services to the container.
-
-                // 1-1. Add services to the container.
                 builder.Services.AddControllers();
                 // Lowercase URLs make generated routes lowercase; incoming route matching is not
                 // case sensitive either way.
@@ -44,7 +42,7 @@ namespace RemoteSignatureClientService
                 builder.Services.AddSingleton<RemoteSignatureHelper>();
                 builder.Services.AddSingleton<DebugHelper>();
 
-                // 1-2. HttpClientFactory
+                // HttpClientFactory
                 builder.Services.AddHttpClient("signed", client =>
                 {
                     // タイムアウトを設定（オプション）
